@@ -4,7 +4,6 @@ using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using Torritix.Client.Framework.Interfaces;
-using Torritix.TechHub.Client.Analytics;
 using Torritix.TechHub.Client.Instrumentation;
 using Torritix.TechHub.Common;
 using Torritix.TechHub.Common.Attributes;
@@ -16,7 +15,6 @@ using Torritix.TechHub.Sdk.BaseClientSdk;
 using Torritix.TechHub.Transmission;
 using Google.Protobuf;
 using Torritix.TechHub.Sdk.Metadata;
-using Torritix.Client.Framework.Common.Annotations;
 using Torritix.Client.Framework.Common;
 
 namespace Torritix.TechHub.Client.Transmission
@@ -159,6 +157,25 @@ namespace Torritix.TechHub.Client.Transmission
         /// <param name="agent">The agent.</param>
         public TransmissionClientSdk(IAgent agent) : base(agent, LogId)
         {
+        }
+
+        /// <inheritdoc/>
+        public override void OnStartPlugin()
+        {
+            // Subscribing is best effort, like unsubscribing in OnStopPlugin. A failure is logged
+            // and the plug-in runs on without TransmissionStateChanged.
+            try
+            {
+                using (_subscriptionAccess.AcquireAsync(_cts.Token).Result)
+                {
+                    RequestHandler.SubscribeForNotificationsAsync(this.ClientAppId, new TransmissionStateObserver(this), _cts.Token).Wait();
+                    _subscribed = true;
+                }
+            }
+            catch (Exception ex)
+            {
+                Log.Warning($"Failed to subscribe for notifications: {ex}");
+            }
         }
 
         /// <inheritdoc/>
