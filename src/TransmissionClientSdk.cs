@@ -121,7 +121,7 @@ namespace Torritix.TechHub.Client.Transmission
     /// <summary>
     /// Agent Plugin (Client) Responsible for handling communication with DTP Transmission Plugin
     /// </summary>
-    [DtpPluginAttribute("{9ffe3dcc-43c9-422d-bf91-1d76216c2382}", "DTP Transmission Client SDK", "DTP Transmission Software Development Kit")]
+    [DtpPlugin(Id, Name, Description)]
     [DtpPublisher]
     [PluginRequires(Id = "{1c7af1c7-95e9-4db4-b049-7350c2f82a2a}", Version = "2.2.1.7452", AllowDynamicResolving = true)]
     [DependencyKnownTypes(typeof(IClientRequestHandler))]
