@@ -42,7 +42,7 @@ namespace Torritix.TechHub.Client.Transmission
         /// </summary>
         /// <typeparam name="T">The type of the data</typeparam>
         /// <param name="data">Data to transmit</param>
-        /// <param name="configuration">Transmission configuration/> to use</param>
+        /// <param name="configuration"><see cref="TransmissionConfiguration"/> to use</param>
         /// <param name="ct">A cancellation token</param>
         /// <returns>A transmission ID</returns>
         public Task<TransmissionId> TransmitDataAsync<T>(IEnumerable<StampedDatatypeItem<T>> data, TransmissionConfiguration configuration, CancellationToken ct) where T : class, IMessage<T>, IMetadataProvider<IDatatypeMetadata>, new();
@@ -52,7 +52,7 @@ namespace Torritix.TechHub.Client.Transmission
         /// </summary>
         /// <param name="datatypeType">Datatype of the data</param>
         /// <param name="data">Data to transmit</param>
-        /// <param name="configuration">Transmission configuration/> to use</param>
+        /// <param name="configuration"><see cref="TransmissionConfiguration"/> to use</param>
         /// <param name="ct">A cancellation token</param>
         /// <returns>A transmission ID</returns>
         public Task<TransmissionId> TransmitDataAsync(Type datatypeType, IEnumerable<StampedDatatypeItem> data, TransmissionConfiguration configuration, CancellationToken ct);
@@ -61,7 +61,7 @@ namespace Torritix.TechHub.Client.Transmission
         /// Announces that a given datatype is not applicable on this device
         /// </summary>
         /// <typeparam name="T">The datatype to announce as not applicable</typeparam>
-        /// <param name="configuration">Transmission configuration/> to use</param>
+        /// <param name="configuration"><see cref="TransmissionConfiguration"/> to use</param>
         /// <param name="ct">A cancellation token</param>
         /// <returns>A transmission ID</returns>
         public Task<TransmissionId> TransmitNotApplicableAsync<T>(TransmissionConfiguration configuration, CancellationToken ct) where T : class, IMessage<T>, IMetadataProvider<IDatatypeMetadata>, new();
@@ -70,7 +70,7 @@ namespace Torritix.TechHub.Client.Transmission
         /// Announces that a given datatype is not applicable on this device
         /// </summary>
         /// <param name="datatypeType">Datatype to announce as not applicable</param>
-        /// <param name="configuration">Transmission configuration/> to use</param>
+        /// <param name="configuration"><see cref="TransmissionConfiguration"/> to use</param>
         /// <param name="ct">A cancellation token</param>
         /// <returns>A transmission ID</returns>
         public Task<TransmissionId> TransmitNotApplicableAsync(Type datatypeType, TransmissionConfiguration configuration, CancellationToken ct);
@@ -80,7 +80,7 @@ namespace Torritix.TechHub.Client.Transmission
         /// on this device
         /// </summary>
         /// <param name="datatypeType">Datatype to announce as failed</param>
-        /// <param name="configuration">Transmission configuration/> to use</param>
+        /// <param name="configuration"><see cref="TransmissionConfiguration"/> to use</param>
         /// <param name="ct">A cancellation token</param>
         /// <returns>A transmission ID</returns>
         public Task<TransmissionId> TransmitFailureAsync(Type datatypeType, TransmissionConfiguration configuration, CancellationToken ct);
@@ -90,7 +90,7 @@ namespace Torritix.TechHub.Client.Transmission
         /// on this device
         /// </summary>
         /// <typeparam name="T">The datatype to announce as failed</typeparam>
-        /// <param name="configuration">Transmission configuration/> to use</param>
+        /// <param name="configuration"><see cref="TransmissionConfiguration"/> to use</param>
         /// <param name="ct">A cancellation token</param>
         /// <returns>A transmission ID</returns>
         public Task<TransmissionId> TransmitFailureAsync<T>(TransmissionConfiguration configuration, CancellationToken ct) where T : class, IMessage<T>, IMetadataProvider<IDatatypeMetadata>, new();
@@ -99,7 +99,7 @@ namespace Torritix.TechHub.Client.Transmission
         /// Transmits a number of PayloadUnits
         /// </summary>
         /// <param name="payloadUnits">The PayloadUnits to transmit</param>
-        /// <param name="configuration">Transmission configuration/> to use</param>
+        /// <param name="configuration"><see cref="TransmissionConfiguration"/> to use</param>
         /// <param name="ct">A cancellation token</param>
         /// <returns>A transmission ID</returns>
         public Task<TransmissionId> TransmitAsync(IEnumerable<PayloadUnit> payloadUnits, TransmissionConfiguration configuration, CancellationToken ct);
