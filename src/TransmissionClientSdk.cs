@@ -35,7 +35,7 @@ namespace Torritix.TechHub.Client.Transmission
         /// <summary>
         /// Event that gets raised when a transmission state change is detected
         /// </summary>
-        public event TransmissionNotificationCallback TransmissionStateChanged;
+        event TransmissionNotificationCallback TransmissionStateChanged;
 
         /// <summary>
         /// Transmits data, with the type of the data expressed via a type argument
@@ -45,7 +45,7 @@ namespace Torritix.TechHub.Client.Transmission
         /// <param name="configuration"><see cref="TransmissionConfiguration"/> to use</param>
         /// <param name="ct">A cancellation token</param>
         /// <returns>A transmission ID</returns>
-        public Task<TransmissionId> TransmitDataAsync<T>(IEnumerable<StampedDatatypeItem<T>> data, TransmissionConfiguration configuration, CancellationToken ct) where T : class, IMessage<T>, IMetadataProvider<IDatatypeMetadata>, new();
+        Task<TransmissionId> TransmitDataAsync<T>(IEnumerable<StampedDatatypeItem<T>> data, TransmissionConfiguration configuration, CancellationToken ct) where T : class, IMessage<T>, IMetadataProvider<IDatatypeMetadata>, new();
 
         /// <summary>
         /// Transmits data, with the type of the data expressed via a Type object
@@ -55,7 +55,7 @@ namespace Torritix.TechHub.Client.Transmission
         /// <param name="configuration"><see cref="TransmissionConfiguration"/> to use</param>
         /// <param name="ct">A cancellation token</param>
         /// <returns>A transmission ID</returns>
-        public Task<TransmissionId> TransmitDataAsync(Type datatypeType, IEnumerable<StampedDatatypeItem> data, TransmissionConfiguration configuration, CancellationToken ct);
+        Task<TransmissionId> TransmitDataAsync(Type datatypeType, IEnumerable<StampedDatatypeItem> data, TransmissionConfiguration configuration, CancellationToken ct);
 
         /// <summary>
         /// Announces that a given datatype is not applicable on this device
@@ -64,7 +64,7 @@ namespace Torritix.TechHub.Client.Transmission
         /// <param name="configuration"><see cref="TransmissionConfiguration"/> to use</param>
         /// <param name="ct">A cancellation token</param>
         /// <returns>A transmission ID</returns>
-        public Task<TransmissionId> TransmitNotApplicableAsync<T>(TransmissionConfiguration configuration, CancellationToken ct) where T : class, IMessage<T>, IMetadataProvider<IDatatypeMetadata>, new();
+        Task<TransmissionId> TransmitNotApplicableAsync<T>(TransmissionConfiguration configuration, CancellationToken ct) where T : class, IMessage<T>, IMetadataProvider<IDatatypeMetadata>, new();
 
         /// <summary>
         /// Announces that a given datatype is not applicable on this device
@@ -73,7 +73,7 @@ namespace Torritix.TechHub.Client.Transmission
         /// <param name="configuration"><see cref="TransmissionConfiguration"/> to use</param>
         /// <param name="ct">A cancellation token</param>
         /// <returns>A transmission ID</returns>
-        public Task<TransmissionId> TransmitNotApplicableAsync(Type datatypeType, TransmissionConfiguration configuration, CancellationToken ct);
+        Task<TransmissionId> TransmitNotApplicableAsync(Type datatypeType, TransmissionConfiguration configuration, CancellationToken ct);
 
         /// <summary>
         /// Announces that the expected data cannot be collected for a given datatype
@@ -83,7 +83,7 @@ namespace Torritix.TechHub.Client.Transmission
         /// <param name="configuration"><see cref="TransmissionConfiguration"/> to use</param>
         /// <param name="ct">A cancellation token</param>
         /// <returns>A transmission ID</returns>
-        public Task<TransmissionId> TransmitFailureAsync(Type datatypeType, TransmissionConfiguration configuration, CancellationToken ct);
+        Task<TransmissionId> TransmitFailureAsync(Type datatypeType, TransmissionConfiguration configuration, CancellationToken ct);
 
         /// <summary>
         /// Announces that the expected data cannot be collected for a given datatype
@@ -93,7 +93,7 @@ namespace Torritix.TechHub.Client.Transmission
         /// <param name="configuration"><see cref="TransmissionConfiguration"/> to use</param>
         /// <param name="ct">A cancellation token</param>
         /// <returns>A transmission ID</returns>
-        public Task<TransmissionId> TransmitFailureAsync<T>(TransmissionConfiguration configuration, CancellationToken ct) where T : class, IMessage<T>, IMetadataProvider<IDatatypeMetadata>, new();
+        Task<TransmissionId> TransmitFailureAsync<T>(TransmissionConfiguration configuration, CancellationToken ct) where T : class, IMessage<T>, IMetadataProvider<IDatatypeMetadata>, new();
 
         /// <summary>
         /// Transmits a number of PayloadUnits
@@ -102,7 +102,7 @@ namespace Torritix.TechHub.Client.Transmission
         /// <param name="configuration"><see cref="TransmissionConfiguration"/> to use</param>
         /// <param name="ct">A cancellation token</param>
         /// <returns>A transmission ID</returns>
-        public Task<TransmissionId> TransmitAsync(IEnumerable<PayloadUnit> payloadUnits, TransmissionConfiguration configuration, CancellationToken ct);
+        Task<TransmissionId> TransmitAsync(IEnumerable<PayloadUnit> payloadUnits, TransmissionConfiguration configuration, CancellationToken ct);
 
         /// <summary>
         /// Query the transmission status of a given transmission ID
@@ -110,12 +110,12 @@ namespace Torritix.TechHub.Client.Transmission
         /// <param name="transmissionId">The transmission ID</param>
         /// <param name="ct">a <see cref="CancellationToken"/></param>
         /// <returns><see cref="TransmissionStatus"/></returns>
-        public Task<TransmissionStatus> QueryCurrentTransmissionStatusAsync(TransmissionId transmissionId, CancellationToken ct);
+        Task<TransmissionStatus> QueryCurrentTransmissionStatusAsync(TransmissionId transmissionId, CancellationToken ct);
 
         /// <summary>
         /// Gets all pending transmission states for every Transmitter
         /// </summary>
-        public Task<IEnumerable<TransmissionStatus>> GetCurrentTransmissionStatusAsync(CancellationToken ct);
+        Task<IEnumerable<TransmissionStatus>> GetCurrentTransmissionStatusAsync(CancellationToken ct);
     }
 
     /// <summary>
