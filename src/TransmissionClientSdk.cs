@@ -139,7 +139,7 @@ namespace Torritix.TechHub.Client.Transmission
         /// </summary>
         private static readonly AsyncSpinLock _subscriptionAccess = new();
 
-        private bool _subscribed = false;
+        private bool _subscribed;
         /// <summary>
         /// Fires whenever a TransmissionStateChanged event occurs
         /// </summary>
@@ -168,7 +168,7 @@ namespace Torritix.TechHub.Client.Transmission
             {
                 using (_subscriptionAccess.AcquireAsync(_cts.Token).Result)
                 {
-                    RequestHandler.SubscribeForNotificationsAsync(this.ClientAppId, new TransmissionStateObserver(this), _cts.Token).Wait();
+                    RequestHandler.SubscribeForNotificationsAsync(ClientAppId, new TransmissionStateObserver(this), _cts.Token).Wait();
                     _subscribed = true;
                 }
             }
@@ -193,7 +193,7 @@ namespace Torritix.TechHub.Client.Transmission
                     // This blocks the stopping thread until the service answers. It uses
                     // _cts.Token, so it must run before the Cancel below, or the request would be
                     // cancelled before it is sent.
-                    RequestHandler.UnsubscribeForNotificationsAsync(this.ClientAppId, _cts.Token).Wait();
+                    RequestHandler.UnsubscribeForNotificationsAsync(ClientAppId, _cts.Token).Wait();
                 }
             }
             catch (Exception ex)
@@ -232,8 +232,7 @@ namespace Torritix.TechHub.Client.Transmission
             var (datatypeId, _) = GetIdAndParser<T>();
             // Same deferred conversion as the non-generic overload. The datatype ID comes from T,
             // not from the items themselves.
-            IEnumerable<IDatatypeItem> presentDatatypeItems = data.Select(x => StampedDataToDatatypeItem<T>(x));
-            var payloadUnits = new[] { new PayloadUnit(datatypeId, presentDatatypeItems){ Status = new PayloadUnit.Success() } };
+            var payloadUnits = new[] { new PayloadUnit(datatypeId, data.Select(x => StampedDataToDatatypeItem<T>(x))) { Status = new PayloadUnit.Success() } };
             return await TransmitInternalAsync(payloadUnits, configuration, ct).ConfigureAwait(false);
         }
 
@@ -386,7 +385,7 @@ namespace Torritix.TechHub.Client.Transmission
                     // can log issue and continue to fire off for other listeners. Specific
                     // failure type of exception doesn't matter too much since all of them need
                     // to be handled the same way, which is the exact reason we need this
-                    toCall.DynamicInvoke(new object[] { id, transmitter, state });
+                    toCall.DynamicInvoke(id, transmitter, state);
                 }
                 catch (Exception ex)
                 {
@@ -402,7 +401,7 @@ namespace Torritix.TechHub.Client.Transmission
         /// </summary>
         private class TransmissionStateObserver : IObserver<TransmissionStatus>
         {
-            private readonly TransmissionClientSdk _sdk = null;
+            private readonly TransmissionClientSdk _sdk;
 
             public TransmissionStateObserver(TransmissionClientSdk sdk)
             {
