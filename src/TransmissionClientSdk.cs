@@ -16,6 +16,7 @@ using Torritix.TechHub.Transmission;
 using Google.Protobuf;
 using Torritix.TechHub.Sdk.Metadata;
 using Torritix.Client.Framework.Common;
+using Torritix.Client.Framework.Agent;
 
 namespace Torritix.TechHub.Client.Transmission
 {
@@ -322,9 +323,9 @@ namespace Torritix.TechHub.Client.Transmission
             // Product name and version come from the agent running this process, not from the
             // client. The cast throws InvalidCastException if that agent does not expose its
             // configuration.
-            var myProductInfo = ((IAgentConfigExposer)Torritix.Client.Framework.Agent.AgentInstance.Current).AgentConfig;
+            var agentConfig = ((IAgentConfigExposer)AgentInstance.Current).AgentConfig;
             var data = new TransmissionData(
-                new ClientInformation(ClientAppId, myProductInfo.ProductName, myProductInfo.ProductVersion),
+                new ClientInformation(ClientAppId, agentConfig.ProductName, agentConfig.ProductVersion),
                 configuration, payloadUnits);
 
             // The returned ID is the one later passed to status queries and to
